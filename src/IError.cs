@@ -1,0 +1,68 @@
+using System.Runtime.InteropServices;
+using System;
+
+namespace Galaxy
+{
+	/// <summary>
+	/// Reads a native error object; every getter returns null or a default when unbound.
+	/// </summary>
+	public class IError
+	{
+		#region API methods (imports)
+		[DllImport(GalaxyAPI.DLLPath)]
+		private static extern IntPtr _IError_GetName(IntPtr _pIGalaxy);
+		[DllImport(GalaxyAPI.DLLPath)]
+		private static extern IntPtr _IError_GetMsg(IntPtr _pIGalaxy);
+		[DllImport(GalaxyAPI.DLLPath)]
+		private static extern int _IError_GetType(IntPtr _pIGalaxy);
+		#endregion API methods (imports)
+
+		internal IntPtr instance;
+
+		internal IError()
+		{
+			instance = IntPtr.Zero;
+		}
+
+		internal IError(IntPtr _instance)
+		{
+			instance = _instance;
+		}
+
+		public virtual string GetName()
+		{
+			if (instance != IntPtr.Zero)
+			{
+				IntPtr ptr = _IError_GetName(instance);
+				// The string is copied as ANSI; the native buffer stays owned by the library.
+				return Marshal.PtrToStringAnsi(ptr);
+			}
+			else
+				return null;
+		}
+
+		public virtual string GetMsg()
+		{
+			if (instance != IntPtr.Zero)
+			{
+				IntPtr ptr = _IError_GetMsg(instance);
+				return Marshal.PtrToStringAnsi(ptr);
+			}
+			else
+				return null;
+		}
+
+		/// <summary>
+		/// An unbound error reports RUNTIME_ERROR rather than throwing.
+		/// </summary>
+		public virtual ErrorType GetErrorType()
+		{
+			if (instance != IntPtr.Zero)
+			{
+				return (ErrorType)_IError_GetType(instance);
+			}
+			else
+				return ErrorType.RUNTIME_ERROR;
+		}
+	}
+}

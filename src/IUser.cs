@@ -1,0 +1,173 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace Galaxy {
+    /// <summary>
+    /// Wraps a native user interface pointer; as in IStats, a zero pointer makes every call a no-op
+    /// returning a default.
+    /// </summary>
+    public class IUser {
+        [DllImport("GalaxyNative")]
+        private extern static bool _IUser_SignedIn(IntPtr _iUser);
+
+        [DllImport("GalaxyNative")]
+        private extern static ulong _IUser_GetGalaxyID(IntPtr _iUser);
+
+        [DllImport("GalaxyNative")]
+        private extern static void _IUser_SignIn(IntPtr _iUser);
+
+        [DllImport("GalaxyNative")]
+        private extern static void _IUser_SignIn_Login(IntPtr _iUser, 
+            string _login, 
+            string _password);
+
+        [DllImport("GalaxyNative")]
+        private extern static void _IUser_SignIn_SteamApp(IntPtr _iUser,
+            string _streamAppTicket,
+            uint _steamAppTicketLength,
+            string _personaName);
+
+        [DllImport("GalaxyNative")]
+        private extern static void _IUser_RequestUserData(IntPtr _iUser);
+
+        [DllImport("GalaxyNative")]
+        private extern static void _IUser_GetUserData(IntPtr _iUser,
+            string _key);
+
+        [DllImport("GalaxyNative")]
+        private extern static void _IUser_SetUserData(IntPtr _iUser,
+            string _key,
+            string _value);
+
+        [DllImport("GalaxyNative")]
+        private extern static uint _IUser_GetUserDataCount(IntPtr _iUser);
+
+        [DllImport("GalaxyNative")]
+        private extern static bool _IUser_GetUserDataByIndex(IntPtr _iUser,
+            uint _index,
+            string _key, uint _keyLength,
+            string _value, uint _valueLength);
+
+        [DllImport("GalaxyNative")]
+        private extern static void _IUser_DeleteUserData(IntPtr _iUser,
+            string _key);
+
+        [DllImport("GalaxyNative")]
+        private extern static bool _IUser_IsLoggedOn(IntPtr _iUser);
+
+        internal IntPtr instance;
+
+        internal IUser() {
+            instance = IntPtr.Zero;
+        }
+
+        internal IUser(IntPtr _instance) {
+            instance = _instance;
+        }
+
+        /// <summary>
+        /// False both when not signed in and when there is no native instance.
+        /// </summary>
+        public virtual bool SignedIn() {
+            return instance != IntPtr.Zero && _IUser_SignedIn(instance);
+        }
+
+        /// <summary>
+        /// Converts the native ulong into a GalaxyID; with no instance a default GalaxyID is
+        /// returned.
+        /// </summary>
+        public virtual GalaxyID GetGalaxyID() {
+            if(instance != IntPtr.Zero) {
+                ulong galaxyID = _IUser_GetGalaxyID(instance);
+                GalaxyID ReturnGalaxyID = new GalaxyID(galaxyID);
+                return ReturnGalaxyID;
+            }
+            return new GalaxyID();
+        }
+
+        public virtual void SignIn(string login,
+            string password) {
+            if(instance != IntPtr.Zero) {
+                _IUser_SignIn_Login(instance,
+                    login, 
+                    password);
+            }
+        }
+        /// <summary>
+        /// The ticket length is passed separately from the string, so it must match the data the
+        /// caller supplies.
+        /// </summary>
+        public virtual void SignIn(string steamAppTicket, 
+            uint steamAppTicketLength, 
+            string personaName) {
+            if(instance != IntPtr.Zero) {
+                _IUser_SignIn_SteamApp(instance,
+                    steamAppTicket, 
+                    steamAppTicketLength,
+                    personaName);
+            }
+        }
+        public virtual void SignIn() {
+            if(instance != IntPtr.Zero) {
+                _IUser_SignIn(instance);
+            }
+        }
+        public virtual void RequestUserData() {
+            if(instance != IntPtr.Zero) {
+                _IUser_RequestUserData(instance);
+            }
+        }
+        /// <summary>
+        /// The native call returns nothing, so this method returns null on every path.
+        /// </summary>
+        public virtual string GetUserData(string _key) {
+            if(instance != IntPtr.Zero) {
+                _IUser_GetUserData(instance, _key);
+            }
+            return null;
+        }
+        public virtual void SetUserData(string _key, 
+            string _value) {
+            if(instance != IntPtr.Zero) {
+                _IUser_SetUserData(instance,
+                    _key,
+                    _value);
+            }
+        }
+        public virtual uint GetUserDataCount() {
+            if(instance != IntPtr.Zero) {
+                return _IUser_GetUserDataCount(instance);
+            }
+            return 0;
+        }
+        /// <summary>
+        /// key and value are plain strings passed by value, so the native side cannot write results
+        /// back into them; only the bool result reaches the caller.
+        /// </summary>
+        public virtual bool GetUserDataByIndex(uint index, 
+            string key, uint keyLength, 
+            string value, uint valueLength) {
+            return instance != IntPtr.Zero &&
+                _IUser_GetUserDataByIndex(instance,
+                index,
+                key, 
+                keyLength,
+                value,
+                valueLength);
+
+        }
+        public virtual void DeleteUserData(string key) {
+            if(instance != IntPtr.Zero) {
+                _IUser_DeleteUserData(instance, 
+                    key);
+            }
+        }
+        /// <summary>
+        /// Separate from SignedIn; both return false when there is no native instance.
+        /// </summary>
+        public virtual bool IsLoggedOn() {
+            return instance != IntPtr.Zero &&
+                _IUser_IsLoggedOn(instance);
+        }
+    }
+}
