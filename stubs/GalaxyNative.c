@@ -1,0 +1,642 @@
+/*
+ * Stand-in for the native library GalaxyNative and the online service behind it, neither of
+ * which can be had here. It exports the functions that the C# classes in src/ call, under the
+ * names of their DllImports, and keeps the service's data in a plain text file, server-data.txt,
+ * read at the first Init and written back at each Shutdown. Built with gcc -shared -fPIC into
+ * libGalaxyNative.so (see GalaxyNative.targets).
+ */
+#define _GNU_SOURCE
+#include <errno.h>
+#include <inttypes.h>
+#include <pthread.h>
+#include <stdarg.h>
+#include <stdint.h>
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
+#include <sys/stat.h>
+#include <time.h>
+
+#define EXPORT __attribute__((visibility("default")))
+/* Appends a zeroed element to a growing array and points at it. */
+#define PUSH(array, count) ((array) = realloc((array), ((count) + 1) * sizeof *(array)), \
+	memset(&(array)[(count)], 0, sizeof *(array)), &(array)[(count)++])
+
+static const char *text(const char *s) { return s ? s : ""; }
+static char *dup(const char *s) { return strdup(text(s)); }
+static int word(const char *const *words, int count, const char *s)
+{
+	for (int i = 0; i < count; i++)
+		if (!strcmp(words[i], s))
+			return i;
+	return 0;
+}
+
+/* ---- Errors: the slot is per thread, so a listener deleted by the finalizer keeps the caller's ---- */
+
+enum { UNAUTHORIZED_ACCESS, INVALID_ARGUMENT, INVALID_STATE, RUNTIME_ERROR };
+static const char *const error_names[] = { "UnauthorizedAccessError", "InvalidArgumentError", "InvalidStateError", "RuntimeError" };
+typedef struct { int set, type; char msg[512]; } Error;
+static _Thread_local Error error;
+static int error_manager;
+
+static void ok(void) { error.set = 0; }
+static void fail(int type, const char *format, ...)
+{
+	va_list args;
+	va_start(args, format);
+	vsnprintf(error.msg, sizeof error.msg, format, args);
+	va_end(args);
+	error.type = type;
+	error.set = 1;
+}
+
+EXPORT Error *_GalaxyAPI_GetError(void) { return error.set ? &error : NULL; }
+EXPORT void *_GalaxyFactory_GetErrorManager(void) { return &error_manager; }
+EXPORT Error *_IErrorManager_GetLastError(void *manager) { return error.set ? &error : NULL; }
+EXPORT const char *_IError_GetName(Error *e) { return error_names[e->type]; }
+EXPORT const char *_IError_GetMsg(Error *e) { return e->msg; }
+EXPORT int _IError_GetType(Error *e) { return e->type; }
+
+/* ---- The service's data ---- */
+
+typedef struct { char *key, *value; } Pair;
+typedef struct { Pair *at; int n; } Pairs;
+typedef struct { double a, b; } StatValue;  /* a: the value, or an avgrate's summed count; b: its summed session length */
+typedef struct { int unlocked; uint32_t time; } AchievementValue;
+typedef struct { char *name; int type; } StatDef;
+typedef struct { char *name; int visible; char *display, *description; } AchievementDef;
+typedef struct { uint64_t user; int score; uint64_t order; } Score;
+typedef struct { char *name; int sort, display_type; char *display; Score *scores; int nscores; } Board;
+typedef struct { uint64_t id; char *login, *persona; StatValue *stats; AchievementValue *achievements; Pairs data, presence; } User;
+
+enum { STAT_INT, STAT_FLOAT, STAT_AVGRATE };
+static const char *const stat_types[] = { "int", "float", "avgrate" };
+static const char *const sort_methods[] = { "none", "ascending", "descending" };
+static const char *const display_types[] = { "none", "number", "seconds", "milliseconds" };
+
+static struct {
+	char *client, *avatars;
+	StatDef *stats; int nstats;
+	AchievementDef *achievements; int nachievements;
+	Board *boards; int nboards;
+	User *users; int nusers;
+	uint64_t last_order;
+} server;
+
+static Pair *pair_find(Pairs *pairs, const char *key)
+{
+	for (int i = 0; i < pairs->n; i++)
+		if (!strcmp(pairs->at[i].key, text(key)))
+			return &pairs->at[i];
+	return NULL;
+}
+
+static void pair_set(Pairs *pairs, const char *key, const char *value)
+{
+	Pair *pair = pair_find(pairs, key);
+	if (!pair) {
+		pair = PUSH(pairs->at, pairs->n);
+		pair->key = dup(key);
+	}
+	free(pair->value);
+	pair->value = dup(value);
+}
+
+static void pair_delete(Pairs *pairs, const char *key)
+{
+	Pair *pair = pair_find(pairs, key);
+	if (pair) {
+		free(pair->key);
+		free(pair->value);
+		memmove(pair, pair + 1, (--pairs->n - (pair - pairs->at)) * sizeof *pair);
+	}
+}
+
+static void pairs_clear(Pairs *pairs)
+{
+	while (pairs->n)
+		pair_delete(pairs, pairs->at[0].key);
+}
+
+static User *user_by_id(uint64_t id)
+{
+	for (int i = 0; i < server.nusers; i++)
+		if (server.users[i].id == id)
+			return &server.users[i];
+	return NULL;
+}
+
+static User *user_add(uint64_t id, const char *login, const char *persona)
+{
+	User *user = PUSH(server.users, server.nusers);
+	user->id = id;
+	user->login = dup(login);
+	user->persona = dup(persona);
+	user->stats = calloc(server.nstats + 1, sizeof *user->stats);
+	user->achievements = calloc(server.nachievements + 1, sizeof *user->achievements);
+	return user;
+}
+
+static int stat_find(const char *name)
+{
+	for (int i = 0; i < server.nstats; i++)
+		if (!strcmp(server.stats[i].name, text(name)))
+			return i;
+	return -1;
+}
+
+static int achievement_find(const char *name)
+{
+	for (int i = 0; i < server.nachievements; i++)
+		if (!strcmp(server.achievements[i].name, text(name)))
+			return i;
+	return -1;
+}
+
+static Board *board_find(const char *name)
+{
+	for (int i = 0; i < server.nboards; i++)
+		if (!strcmp(server.boards[i].name, text(name)))
+			return &server.boards[i];
+	return NULL;
+}
+
+static void server_clear(void)
+{
+	free(server.client);
+	free(server.avatars);
+	for (int i = 0; i < server.nstats; i++)
+		free(server.stats[i].name);
+	for (int i = 0; i < server.nachievements; i++) {
+		free(server.achievements[i].name);
+		free(server.achievements[i].display);
+		free(server.achievements[i].description);
+	}
+	for (int i = 0; i < server.nboards; i++) {
+		free(server.boards[i].name);
+		free(server.boards[i].display);
+		free(server.boards[i].scores);
+	}
+	for (int i = 0; i < server.nusers; i++) {
+		User *user = &server.users[i];
+		free(user->login);
+		free(user->persona);
+		free(user->stats);
+		free(user->achievements);
+		pairs_clear(&user->data);
+		free(user->data.at);
+		pairs_clear(&user->presence);
+		free(user->presence.at);
+	}
+	free(server.stats);
+	free(server.achievements);
+	free(server.boards);
+	free(server.users);
+	memset(&server, 0, sizeof server);
+}
+
+/* One record of the file; definitions are read in pass 0, users in pass 1, what users hold in pass 2. */
+static void server_record(char **field, int count, int pass)
+{
+	const char *kind = field[0];
+	if (pass == 0) {
+		if (!strcmp(kind, "client") && count > 1) {
+			free(server.client);
+			server.client = dup(field[1]);
+		} else if (!strcmp(kind, "avatars") && count > 1) {
+			free(server.avatars);
+			server.avatars = dup(field[1]);
+		} else if (!strcmp(kind, "stat") && count > 2) {
+			StatDef *stat = PUSH(server.stats, server.nstats);
+			stat->name = dup(field[1]);
+			stat->type = word(stat_types, 3, field[2]);
+		} else if (!strcmp(kind, "achievement") && count > 4) {
+			AchievementDef *achievement = PUSH(server.achievements, server.nachievements);
+			achievement->name = dup(field[1]);
+			achievement->visible = atoi(field[2]);
+			achievement->display = dup(field[3]);
+			achievement->description = dup(field[4]);
+		} else if (!strcmp(kind, "leaderboard") && count > 4) {
+			Board *board = PUSH(server.boards, server.nboards);
+			board->name = dup(field[1]);
+			board->sort = word(sort_methods, 3, field[2]);
+			board->display_type = word(display_types, 4, field[3]);
+			board->display = dup(field[4]);
+		}
+	} else if (pass == 1) {
+		if (!strcmp(kind, "user") && count > 3)
+			user_add(strtoull(field[1], NULL, 10), field[2], field[3]);
+	} else if (!strcmp(kind, "score") && count > 4) {
+		Board *board = board_find(field[1]);
+		if (board) {
+			Score *score = PUSH(board->scores, board->nscores);
+			score->user = strtoull(field[2], NULL, 10);
+			score->score = atoi(field[3]);
+			score->order = strtoull(field[4], NULL, 10);
+			if (score->order > server.last_order)
+				server.last_order = score->order;
+		}
+	} else {
+		User *user = count > 3 ? user_by_id(strtoull(field[1], NULL, 10)) : NULL;
+		if (!user)
+			return;
+		if (!strcmp(kind, "statvalue") && count > 4 && stat_find(field[2]) >= 0)
+			user->stats[stat_find(field[2])] = (StatValue){ atof(field[3]), atof(field[4]) };
+		else if (!strcmp(kind, "unlocked") && achievement_find(field[2]) >= 0)
+			user->achievements[achievement_find(field[2])] = (AchievementValue){ 1, (uint32_t)strtoul(field[3], NULL, 10) };
+		else if (!strcmp(kind, "userdata"))
+			pair_set(&user->data, field[2], field[3]);
+		else if (!strcmp(kind, "presence"))
+			pair_set(&user->presence, field[2], field[3]);
+	}
+}
+
+/* Reads folder/server-data.txt; a missing file is an empty server. -1 when it can't be read. */
+static int server_load(const char *folder)
+{
+	char path[4096], *line = NULL, **lines = NULL;
+	size_t size = 0;
+	int count = 0;
+	snprintf(path, sizeof path, "%s/server-data.txt", folder);
+	FILE *file = fopen(path, "r");
+	if (!file && errno != ENOENT)
+		return -1;
+	while (file && getline(&line, &size, file) >= 0)
+		*PUSH(lines, count) = strdup(line);
+	free(line);
+	int bad = file && ferror(file);
+	if (file)
+		fclose(file);
+	if (!bad)
+		server_clear();
+	for (int pass = 0; pass < 3 && !bad; pass++) {
+		for (int i = 0; i < count; i++) {
+			char *copy = strdup(lines[i]), *field[6], *rest = copy;
+			int fields = 0;
+			copy[strcspn(copy, "\r\n")] = 0;
+			while (rest && fields < 6)
+				field[fields++] = strsep(&rest, "\t");
+			if (copy[0] && copy[0] != '#')
+				server_record(field, fields, pass);
+			free(copy);
+		}
+	}
+	for (int i = 0; i < count; i++)
+		free(lines[i]);
+	free(lines);
+	return bad ? -1 : 0;
+}
+
+/* Writes the service's data to folder/server-data.txt; -1 when it can't be written. */
+static int server_save(const char *folder)
+{
+	char path[4096];
+	snprintf(path, sizeof path, "%s/server-data.txt", folder);
+	FILE *file = fopen(path, "w");
+	if (!file)
+		return -1;
+	if (server.client)
+		fprintf(file, "client\t%s\n", server.client);
+	if (server.avatars)
+		fprintf(file, "avatars\t%s\n", server.avatars);
+	for (int i = 0; i < server.nstats; i++)
+		fprintf(file, "stat\t%s\t%s\n", server.stats[i].name, stat_types[server.stats[i].type]);
+	for (int i = 0; i < server.nachievements; i++) {
+		AchievementDef *a = &server.achievements[i];
+		fprintf(file, "achievement\t%s\t%d\t%s\t%s\n", a->name, a->visible, a->display, a->description);
+	}
+	for (int i = 0; i < server.nboards; i++) {
+		Board *b = &server.boards[i];
+		fprintf(file, "leaderboard\t%s\t%s\t%s\t%s\n", b->name, sort_methods[b->sort], display_types[b->display_type], b->display);
+	}
+	for (int i = 0; i < server.nusers; i++)
+		fprintf(file, "user\t%" PRIu64 "\t%s\t%s\n", server.users[i].id, server.users[i].login, server.users[i].persona);
+	for (int i = 0; i < server.nusers; i++) {
+		User *u = &server.users[i];
+		for (int j = 0; j < server.nstats; j++)
+			if (u->stats[j].a || u->stats[j].b)
+				fprintf(file, "statvalue\t%" PRIu64 "\t%s\t%.17g\t%.17g\n", u->id, server.stats[j].name, u->stats[j].a, u->stats[j].b);
+		for (int j = 0; j < server.nachievements; j++)
+			if (u->achievements[j].unlocked)
+				fprintf(file, "unlocked\t%" PRIu64 "\t%s\t%u\n", u->id, server.achievements[j].name, u->achievements[j].time);
+		for (int j = 0; j < u->data.n; j++)
+			fprintf(file, "userdata\t%" PRIu64 "\t%s\t%s\n", u->id, u->data.at[j].key, u->data.at[j].value);
+		for (int j = 0; j < u->presence.n; j++)
+			fprintf(file, "presence\t%" PRIu64 "\t%s\t%s\n", u->id, u->presence.at[j].key, u->presence.at[j].value);
+	}
+	for (int i = 0; i < server.nboards; i++)
+		for (int j = 0; j < server.boards[i].nscores; j++) {
+			Score *s = &server.boards[i].scores[j];
+			fprintf(file, "score\t%s\t%" PRIu64 "\t%d\t%" PRIu64 "\n", server.boards[i].name, s->user, s->score, s->order);
+		}
+	return fclose(file) ? -1 : 0;
+}
+
+/* ---- Listeners and the one registrar that serves all instances ---- */
+
+enum { AUTH = 1, PERSONA_DATA_CHANGED, STATS_RETRIEVE, STATS_STORE, ACHIEVEMENT_CHANGED };
+typedef void (*Callback)(void);
+typedef struct { uint32_t type; Callback on[3]; } Listener;
+typedef struct { uint32_t type; Listener *listener; } Registration;
+
+static pthread_mutex_t registrar_lock = PTHREAD_RECURSIVE_MUTEX_INITIALIZER_NP;
+static int registrar;
+static Registration *registered;
+static int nregistered, delivering;
+
+/* Takes the listener out under the given type, or under every type with 0. */
+static void unregister(uint32_t type, Listener *listener)
+{
+	pthread_mutex_lock(&registrar_lock);
+	for (int i = 0; i < nregistered; i++)
+		if (registered[i].listener == listener && (!type || registered[i].type == type))
+			registered[i].listener = NULL;
+	pthread_mutex_unlock(&registrar_lock);
+}
+
+/* Calls slot `on` of every listener registered under the type, with the arguments its kind takes. */
+static void notify(uint32_t type, int on, uint64_t id, uint32_t value, const char *name)
+{
+	pthread_mutex_lock(&registrar_lock);
+	delivering++;
+	for (int i = 0, count = nregistered; i < count; i++) {
+		Listener *listener = registered[i].listener;
+		Callback call = listener && registered[i].type == type ? listener->on[on] : NULL;
+		if (!call)
+			continue;
+		if (type == ACHIEVEMENT_CHANGED)
+			((void (*)(const char *))call)(name);
+		else if (type == PERSONA_DATA_CHANGED || (type == STATS_RETRIEVE && on == 1))
+			((void (*)(uint64_t, uint32_t))call)(id, value);
+		else if (type == STATS_RETRIEVE)
+			((void (*)(uint64_t))call)(id);
+		else if (on == 1)
+			((void (*)(uint32_t))call)(value);
+		else
+			call();
+	}
+	delivering--;
+	pthread_mutex_unlock(&registrar_lock);
+}
+
+EXPORT void *_IListenerRegistrar_Register(void *self, uint32_t type, Listener *listener)
+{
+	ok();
+	pthread_mutex_lock(&registrar_lock);
+	int found = 0, kept = 0;
+	for (int i = 0; i < nregistered; i++) {
+		found |= registered[i].listener == listener && registered[i].type == type;
+		if (registered[i].listener || delivering)
+			registered[kept++] = registered[i];
+	}
+	nregistered = kept;
+	if (listener && !found)
+		*PUSH(registered, nregistered) = (Registration){ type, listener };
+	pthread_mutex_unlock(&registrar_lock);
+	return NULL;
+}
+
+EXPORT void *_IListenerRegistrar_Unregister(void *self, uint32_t type, Listener *listener)
+{
+	ok();
+	unregister(type, listener);
+	return NULL;
+}
+
+static Listener *listener_create(uint32_t type)
+{
+	ok();
+	Listener *listener = calloc(1, sizeof *listener);
+	listener->type = type;
+	return listener;
+}
+
+static void *listener_delete(Listener *listener)
+{
+	ok();
+	pthread_mutex_lock(&registrar_lock);
+	unregister(0, listener);
+	free(listener);
+	pthread_mutex_unlock(&registrar_lock);
+	return NULL;
+}
+
+static void listener_events(Listener *listener, Callback first, Callback second, Callback third)
+{
+	ok();
+	listener->on[0] = first;
+	listener->on[1] = second;
+	listener->on[2] = third;
+}
+
+#define LISTENER(Name, TYPE) \
+	EXPORT Listener *_IListener_Create##Name(void) { return listener_create(TYPE); } \
+	EXPORT void *_IListener_Delete##Name(Listener *listener) { return listener_delete(listener); } \
+	EXPORT uint32_t _IListener_##Name##Type(void) { ok(); return TYPE; }
+LISTENER(AuthListener, AUTH)
+LISTENER(PersonaDataChangedListener, PERSONA_DATA_CHANGED)
+LISTENER(StatsAndAchievementsRetrieveListener, STATS_RETRIEVE)
+LISTENER(StatsAndAchievementsStoreListener, STATS_STORE)
+LISTENER(AchievementChangedListener, ACHIEVEMENT_CHANGED)
+
+EXPORT void _IListener_RegisterAuthListenerEvents(Listener *l, Callback success, Callback failure, Callback lost)
+{
+	listener_events(l, success, failure, lost);
+}
+EXPORT void _IListener_RegisterPersonaDataChangedListenerEvents(Listener *l, Callback changed)
+{
+	listener_events(l, changed, NULL, NULL);
+}
+EXPORT void _IListener_RegisterStatsAndAchievementsRetrieveListenerEvents(Listener *l, Callback success, Callback failure)
+{
+	listener_events(l, success, failure, NULL);
+}
+EXPORT void _IListener_RegisterStatsAndAchievementsStoreListenerEvents(Listener *l, Callback success, Callback failure)
+{
+	listener_events(l, success, failure, NULL);
+}
+EXPORT void _IListener_RegisterAchievementChangedListenerEvents(Listener *l, Callback unlocked)
+{
+	listener_events(l, unlocked, NULL, NULL);
+}
+
+/* ---- Instances: GalaxyAPI's own, and those of GalaxyFactory ---- */
+
+typedef struct Instance Instance;
+typedef struct { Instance *owner; } Face;  /* what the user, friends and stats pointers point at */
+typedef struct { int kind; uint64_t id; uint32_t a, b; char *name; uint64_t *ids; } Op;
+typedef struct { uint64_t id; char *persona; } Known;
+typedef struct { uint64_t id; StatValue *stats; AchievementValue *achievements; } Copy;
+typedef struct { uint32_t rank; int score; uint64_t user; } Entry;
+
+struct Instance {
+	Face user, friends, stats;
+	int started;
+	char *folder;
+	uint64_t me;  /* the signed-in user */
+	int signed_in, logged_on, data_loaded, boards_loaded, entries_loaded;
+	Pairs data;
+	Known *known; int nknown;
+	Copy *copies; int ncopies;
+	Entry *entries; int nentries;
+	Op *ops; int nops;  /* what the next ProcessData delivers */
+};
+
+static Instance api;
+static Instance **instances, *current;
+static int ninstances;
+
+static Instance *instance_at(int i) { return i == 0 ? &api : i <= ninstances ? instances[i - 1] : NULL; }
+
+static int started_count(void)
+{
+	int count = 0;
+	for (int i = 0; instance_at(i); i++)
+		count += instance_at(i)->started;
+	return count;
+}
+
+static void session_clear(Instance *g)
+{
+	g->me = 0;
+	g->signed_in = g->logged_on = g->data_loaded = g->boards_loaded = g->entries_loaded = 0;
+	pairs_clear(&g->data);
+	for (int i = 0; i < g->nknown; i++)
+		free(g->known[i].persona);
+	for (int i = 0; i < g->ncopies; i++) {
+		free(g->copies[i].stats);
+		free(g->copies[i].achievements);
+	}
+	for (int i = 0; i < g->nops; i++) {
+		free(g->ops[i].name);
+		free(g->ops[i].ids);
+	}
+	free(g->known);
+	free(g->copies);
+	free(g->entries);
+	free(g->ops);
+	g->known = NULL;
+	g->copies = NULL;
+	g->entries = NULL;
+	g->ops = NULL;
+	g->nknown = g->ncopies = g->nentries = g->nops = 0;
+}
+
+static void init(Instance *g, const char *id, const char *secret, const char *folder, int local)
+{
+	struct stat status;
+	ok();
+	if (g->started)
+		return;
+	if (!*text(id) || !*text(secret))
+		fail(INVALID_ARGUMENT, "the client ID and secret must not be empty");
+	else if (local && (stat(text(folder), &status) || !S_ISDIR(status.st_mode)))
+		fail(INVALID_ARGUMENT, "the peer path '%s' is no folder", text(folder));
+	else if (!started_count() && server_load(folder))
+		fail(RUNTIME_ERROR, "can't read %s/server-data.txt", folder);
+	else {
+		session_clear(g);
+		free(g->folder);
+		g->folder = dup(folder);
+		g->user.owner = g->friends.owner = g->stats.owner = g;
+		g->started = 1;
+	}
+}
+
+static void shutdown_instance(Instance *g)
+{
+	ok();
+	if (!g->started)
+		return;
+	if (server_save(g->folder)) {
+		fail(RUNTIME_ERROR, "can't write %s/server-data.txt", g->folder);
+		return;
+	}
+	g->started = 0;
+	session_clear(g);
+	if (!started_count()) {
+		pthread_mutex_lock(&registrar_lock);
+		for (int i = 0; i < nregistered; i++)
+			registered[i].listener = NULL;
+		pthread_mutex_unlock(&registrar_lock);
+	}
+}
+
+static Op *queue(Instance *g, int kind)
+{
+	Op *op = PUSH(g->ops, g->nops);
+	op->kind = kind;
+	return op;
+}
+
+static void deliver(Instance *g, Op *op);
+
+/* Delivers what was queued before this call, in order; what the listeners queue waits for the next. */
+static void process(Instance *g)
+{
+	ok();
+	for (int left = g->nops; left > 0 && g->started && g->nops > 0; left--) {
+		Op op = g->ops[0];
+		memmove(g->ops, g->ops + 1, --g->nops * sizeof op);
+		deliver(g, &op);
+		free(op.name);
+		free(op.ids);
+	}
+}
+
+static void *face(Instance *g, Face *f)
+{
+	ok();
+	return g && g->started ? f : NULL;
+}
+
+EXPORT void _GalaxyAPI_Init(const char *id, const char *secret, int throw_exceptions) { init(&api, id, secret, ".", 0); }
+EXPORT void _GalaxyAPI_InitLocal(const char *id, const char *secret, const char *path, int throw_exceptions) { init(&api, id, secret, path, 1); }
+EXPORT void _GalaxyAPI_Shutdown(void) { shutdown_instance(&api); }
+EXPORT void _GalaxyAPI_ProcessData(void) { process(&api); }
+EXPORT void *_GalaxyAPI_User(void) { return face(&api, &api.user); }
+EXPORT void *_GalaxyAPI_Friends(void) { return face(&api, &api.friends); }
+EXPORT void *_GalaxyAPI_Stats(void) { return face(&api, &api.stats); }
+EXPORT void *_GalaxyAPI_ListenerRegistrar(void) { return face(&api, (Face *)&registrar); }
+
+EXPORT Instance *_GalaxyFactory_GetInstance(void) { ok(); return current; }
+
+EXPORT Instance *_GalaxyFactory_CreateInstance(void)
+{
+	ok();
+	current = calloc(1, sizeof *current);
+	*PUSH(instances, ninstances) = current;
+	return current;
+}
+
+EXPORT void _GalaxyFactory_ResetInstance(void)
+{
+	ok();
+	if (!current)
+		return;
+	shutdown_instance(current);
+	for (int i = 0; i < ninstances; i++)
+		if (instances[i] == current)
+			memmove(&instances[i], &instances[i + 1], (--ninstances - i) * sizeof *instances);
+	session_clear(current);
+	free(current->folder);
+	free(current);
+	current = NULL;
+}
+
+EXPORT void _IGalaxy_Init(Instance *g, const char *id, const char *secret, int throw_exceptions) { init(g, id, secret, ".", 0); }
+EXPORT void _IGalaxy_InitLocal(Instance *g, const char *id, const char *secret, const char *path, int throw_exceptions) { init(g, id, secret, path, 1); }
+EXPORT void _IGalaxy_Shutdown(Instance *g) { shutdown_instance(g); }
+EXPORT void *_IGalaxy_ProcessData(Instance *g) { process(g); return NULL; }
+EXPORT void *_IGalaxy_GetUser(Instance *g) { return face(g, &g->user); }
+EXPORT void *_IGalaxy_GetFriends(Instance *g) { return face(g, &g->friends); }
+EXPORT void *_IGalaxy_GetStats(Instance *g) { return face(g, &g->stats); }
+
+/* ---- What ProcessData delivers ---- */
+
+static void deliver(Instance *g, Op *op)
+{
+	switch (op->kind) {
+	}
+}

@@ -1,0 +1,38 @@
+using System;
+using System.IO;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Galaxy.Tests
+{
+	/// <summary>
+	/// Gives each test a folder of its own for the server data and stops every instance after it:
+	/// the native state is process-wide.
+	/// </summary>
+	public abstract class GalaxyTest : IDisposable
+	{
+		protected readonly string folder = Directory.CreateTempSubdirectory("galaxy").FullName;
+
+		/// <summary>
+		/// Writes the server data, one record a line, fields separated by tabs.
+		/// </summary>
+		protected string Server(params string[] records)
+		{
+			File.WriteAllLines(Path.Combine(folder, "server-data.txt"), records);
+			return folder;
+		}
+
+		protected string[] Saved()
+		{
+			return File.ReadAllLines(Path.Combine(folder, "server-data.txt"));
+		}
+
+		public void Dispose()
+		{
+			GalaxyFactory.ResetInstance();
+			GalaxyAPI.Shutdown();
+			Directory.Delete(folder, true);
+		}
+	}
+}
