@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using System.Text;
 
 namespace Galaxy {
     /// <summary>
@@ -31,7 +32,7 @@ namespace Galaxy {
         private extern static void _IUser_RequestUserData(IntPtr _iUser);
 
         [DllImport("GalaxyNative")]
-        private extern static void _IUser_GetUserData(IntPtr _iUser,
+        private extern static IntPtr _IUser_GetUserData(IntPtr _iUser,
             string _key);
 
         [DllImport("GalaxyNative")]
@@ -45,8 +46,8 @@ namespace Galaxy {
         [DllImport("GalaxyNative")]
         private extern static bool _IUser_GetUserDataByIndex(IntPtr _iUser,
             uint _index,
-            string _key, uint _keyLength,
-            string _value, uint _valueLength);
+            StringBuilder _key, uint _keyLength,
+            StringBuilder _value, uint _valueLength);
 
         [DllImport("GalaxyNative")]
         private extern static void _IUser_DeleteUserData(IntPtr _iUser,
@@ -118,11 +119,11 @@ namespace Galaxy {
             }
         }
         /// <summary>
-        /// The native call returns nothing, so this method returns null on every path.
+        /// The native string is copied as ANSI; null without a native instance.
         /// </summary>
         public virtual string GetUserData(string _key) {
             if(instance != IntPtr.Zero) {
-                _IUser_GetUserData(instance, _key);
+                return Marshal.PtrToStringAnsi(_IUser_GetUserData(instance, _key));
             }
             return null;
         }
@@ -141,12 +142,12 @@ namespace Galaxy {
             return 0;
         }
         /// <summary>
-        /// key and value are plain strings passed by value, so the native side cannot write results
-        /// back into them; only the bool result reaches the caller.
+        /// The native side writes key and value into the caller's buffers, of capacities keyLength
+        /// and valueLength.
         /// </summary>
         public virtual bool GetUserDataByIndex(uint index, 
-            string key, uint keyLength, 
-            string value, uint valueLength) {
+            StringBuilder key, uint keyLength, 
+            StringBuilder value, uint valueLength) {
             return instance != IntPtr.Zero &&
                 _IUser_GetUserDataByIndex(instance,
                 index,

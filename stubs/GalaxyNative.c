@@ -465,6 +465,7 @@ EXPORT void _IListener_RegisterAchievementChangedListenerEvents(Listener *l, Cal
 
 typedef struct Instance Instance;
 typedef struct { Instance *owner; } Face;  /* what the user, friends and stats pointers point at */
+enum { OP_SIGN_IN, OP_LOST, OP_USER_DATA };
 typedef struct { int kind; uint64_t id; uint32_t a, b; char *name; uint64_t *ids; } Op;
 typedef struct { uint64_t id; char *persona; } Known;
 typedef struct { uint64_t id; StatValue *stats; AchievementValue *achievements; } Copy;
@@ -633,10 +634,166 @@ EXPORT void *_IGalaxy_GetUser(Instance *g) { return face(g, &g->user); }
 EXPORT void *_IGalaxy_GetFriends(Instance *g) { return face(g, &g->friends); }
 EXPORT void *_IGalaxy_GetStats(Instance *g) { return face(g, &g->stats); }
 
+/* ---- Sign-in and user data ---- */
+
+enum { FAILURE_REASON_UNDEFINED, FAILURE_REASON_GALAXY_SERVICE_NOT_SIGNED_IN = 2, FAILURE_REASON_INVALID_CREDENTIALS = 5 };
+
+static int logged_on(Instance *g)
+{
+	if (!g->logged_on)
+		fail(UNAUTHORIZED_ACCESS, "no user is logged on");
+	return g->logged_on;
+}
+
+/* The server's record of the signed-in user, while that user is logged on. */
+static User *me(Instance *g)
+{
+	return logged_on(g) ? user_by_id(g->me) : NULL;
+}
+
+/* Queues the sign-in of the user with this login, made with the next free GalaxyID if new; without a login, its failure. */
+static void sign_in(Instance *g, const char *login, const char *persona, uint32_t reason)
+{
+	Op *op = queue(g, OP_SIGN_IN);
+	User *user = NULL;
+	uint64_t last = 0;
+	op->a = reason;
+	for (int i = 0; login && i < server.nusers; i++) {
+		if (!strcmp(server.users[i].login, login))
+			user = &server.users[i];
+		if (server.users[i].id > last)
+			last = server.users[i].id;
+	}
+	if (!login)
+		return;
+	if (!user)
+		user = user_add(last + 1, login, persona ? persona : login);
+	else if (persona) {
+		free(user->persona);
+		user->persona = dup(persona);
+	}
+	op->id = user->id;
+}
+
+EXPORT void _IUser_SignIn_Login(Face *f, const char *login, const char *password)
+{
+	ok();
+	sign_in(f->owner, *text(login) && *text(password) ? login : NULL, NULL, FAILURE_REASON_INVALID_CREDENTIALS);
+}
+
+EXPORT void _IUser_SignIn_SteamApp(Face *f, const char *ticket, uint32_t length, const char *persona)
+{
+	ok();
+	char *key = length > 0 && length <= strlen(text(ticket)) ? strndup(ticket, length) : NULL;
+	sign_in(f->owner, key, persona, FAILURE_REASON_INVALID_CREDENTIALS);
+	free(key);
+}
+
+EXPORT void _IUser_SignIn(Face *f)
+{
+	ok();
+	sign_in(f->owner, *text(server.client) ? server.client : NULL, NULL, FAILURE_REASON_GALAXY_SERVICE_NOT_SIGNED_IN);
+}
+
+EXPORT int _IUser_SignedIn(Face *f) { ok(); return f->owner->signed_in; }
+EXPORT int _IUser_IsLoggedOn(Face *f) { ok(); return f->owner->logged_on; }
+EXPORT uint64_t _IUser_GetGalaxyID(Face *f) { ok(); return f->owner->me; }
+
+EXPORT void _IUser_RequestUserData(Face *f)
+{
+	ok();
+	if (logged_on(f->owner))
+		queue(f->owner, OP_USER_DATA);
+}
+
+static Pairs *user_data(Instance *g)
+{
+	if (!g->data_loaded)
+		fail(INVALID_STATE, "the user data was not requested");
+	return g->data_loaded ? &g->data : NULL;
+}
+
+EXPORT const char *_IUser_GetUserData(Face *f, const char *key)
+{
+	ok();
+	Pairs *data = user_data(f->owner);
+	Pair *pair = data ? pair_find(data, key) : NULL;
+	return pair ? pair->value : NULL;
+}
+
+EXPORT uint32_t _IUser_GetUserDataCount(Face *f)
+{
+	ok();
+	Pairs *data = user_data(f->owner);
+	return data ? data->n : 0;
+}
+
+EXPORT int _IUser_GetUserDataByIndex(Face *f, uint32_t index, char *key, uint32_t key_length, char *value, uint32_t value_length)
+{
+	ok();
+	Pairs *data = user_data(f->owner);
+	if (data && index >= (uint32_t)data->n)
+		fail(INVALID_ARGUMENT, "no user data at index %u", index);
+	if (!data || index >= (uint32_t)data->n)
+		return 0;
+	if (key_length)
+		snprintf(key, key_length, "%s", data->at[index].key);
+	if (value_length)
+		snprintf(value, value_length, "%s", data->at[index].value);
+	return 1;
+}
+
+EXPORT void _IUser_SetUserData(Face *f, const char *key, const char *value)
+{
+	ok();
+	User *user = me(f->owner);
+	if (user)
+		pair_set(&user->data, key, value);
+	if (user && f->owner->data_loaded)
+		pair_set(&f->owner->data, key, value);
+}
+
+EXPORT void _IUser_DeleteUserData(Face *f, const char *key)
+{
+	ok();
+	User *user = me(f->owner);
+	if (user)
+		pair_delete(&user->data, key);
+	if (user && f->owner->data_loaded)
+		pair_delete(&f->owner->data, key);
+}
+
 /* ---- What ProcessData delivers ---- */
 
 static void deliver(Instance *g, Op *op)
 {
+	User *user = user_by_id(op->id ? op->id : g->me);
 	switch (op->kind) {
+	case OP_SIGN_IN:
+		if (!op->id) {
+			notify(AUTH, 1, 0, op->a, NULL);
+			break;
+		}
+		if (g->me != user->id) {
+			pairs_clear(&g->data);
+			g->data_loaded = 0;
+		}
+		g->me = user->id;
+		g->signed_in = g->logged_on = 1;
+		for (int i = 0; instance_at(i); i++)
+			if (instance_at(i) != g && instance_at(i)->logged_on && instance_at(i)->me == g->me)
+				queue(instance_at(i), OP_LOST);
+		notify(AUTH, 0, 0, 0, NULL);
+		break;
+	case OP_LOST:
+		g->logged_on = 0;
+		notify(AUTH, 2, 0, 0, NULL);
+		break;
+	case OP_USER_DATA:
+		pairs_clear(&g->data);
+		for (int i = 0; user && i < user->data.n; i++)
+			pair_set(&g->data, user->data.at[i].key, user->data.at[i].value);
+		g->data_loaded = 1;
+		break;
 	}
 }

@@ -38,6 +38,25 @@ namespace Galaxy.Tests
 		}
 
 		[Fact]
+		public void ADisposedListenerIsOutOfTheRegistrar()
+		{
+			GalaxyAPI.InitLocal("client", "secret", folder);
+			var kept = new AuthListener();
+			var disposed = new AuthListener();
+			int keptCalls = 0, disposedCalls = 0;
+			kept.OnSuccess += () => keptCalls++;
+			GalaxyAPI.ListenerRegistrar().Register(kept);
+			GalaxyAPI.ListenerRegistrar().Register(disposed);
+			disposed.Dispose();
+			disposed.OnSuccess += () => disposedCalls++;
+
+			GalaxyAPI.User().SignIn("ann", "pw");
+			GalaxyAPI.ProcessData();
+			Assert.Equal(1, keptCalls);
+			Assert.Equal(0, disposedCalls);
+		}
+
+		[Fact]
 		public void StartMistakesLeaveTheInstanceUnstarted()
 		{
 			GalaxyAPI.Init("", "secret");
