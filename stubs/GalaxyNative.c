@@ -465,7 +465,7 @@ EXPORT void _IListener_RegisterAchievementChangedListenerEvents(Listener *l, Cal
 
 typedef struct Instance Instance;
 typedef struct { Instance *owner; } Face;  /* what the user, friends and stats pointers point at */
-enum { OP_SIGN_IN, OP_LOST, OP_USER_DATA };
+enum { OP_SIGN_IN, OP_LOST, OP_USER_DATA, OP_PERSONA };
 typedef struct { int kind; uint64_t id; uint32_t a, b; char *name; uint64_t *ids; } Op;
 typedef struct { uint64_t id; char *persona; } Known;
 typedef struct { uint64_t id; StatValue *stats; AchievementValue *achievements; } Copy;
@@ -763,6 +763,89 @@ EXPORT void _IUser_DeleteUserData(Face *f, const char *key)
 		pair_delete(&f->owner->data, key);
 }
 
+/* ---- Persona data and rich presence ---- */
+
+enum { PERSONA_CHANGE_NONE, PERSONA_CHANGE_NAME, PERSONA_CHANGE_AVATAR };
+
+static User *known_user(uint64_t id)
+{
+	User *user = user_by_id(id);
+	if (!user)
+		fail(INVALID_ARGUMENT, "unknown user %" PRIu64, id);
+	return user;
+}
+
+/* What this instance last had of the user's data; with report, a missing one is an error. */
+static Known *known(Instance *g, uint64_t id, int report)
+{
+	for (int i = 0; i < g->nknown; i++)
+		if (g->known[i].id == id)
+			return &g->known[i];
+	if (report)
+		fail(INVALID_STATE, "the data of user %" PRIu64 " was not requested", id);
+	return NULL;
+}
+
+EXPORT const char *_IFriends_GetPersonaName(Face *f)
+{
+	ok();
+	User *user = me(f->owner);
+	return user ? user->persona : NULL;
+}
+
+EXPORT void _IFriends_RequestUserInformation(Face *f, uint64_t id)
+{
+	ok();
+	if (logged_on(f->owner) && known_user(id))
+		queue(f->owner, OP_PERSONA)->id = id;
+}
+
+EXPORT const char *_IFriends__GetFriendPersonaName(Face *f, uint64_t id)
+{
+	ok();
+	Known *user = known(f->owner, id, 1);
+	return user ? user->persona : NULL;
+}
+
+EXPORT const char *_IFriends_GetFriendAvatarUrl(Face *f, uint64_t id, int type)
+{
+	static const int sizes[] = { 32, 64, 64, 128, 184, 368 };
+	static char url[4096];
+	ok();
+	if (!known(f->owner, id, 1))
+		return NULL;
+	if (type < 0 || type > 5) {
+		fail(INVALID_ARGUMENT, "unknown avatar type %d", type);
+		return NULL;
+	}
+	snprintf(url, sizeof url, "%s/%" PRIu64 "_%d", text(server.avatars), id, sizes[type]);
+	return url;
+}
+
+EXPORT void _IFriends_SetRichPresence(Face *f, const char *key, const char *value)
+{
+	ok();
+	User *user = me(f->owner);
+	if (user)
+		pair_set(&user->presence, key, value);
+}
+
+EXPORT void _IFriends_DeleteRichPresence(Face *f, const char *key)
+{
+	ok();
+	User *user = me(f->owner);
+	if (user)
+		pair_delete(&user->presence, key);
+}
+
+EXPORT void _IFriends_ClearRichPresence(Face *f)
+{
+	ok();
+	User *user = me(f->owner);
+	if (user)
+		pairs_clear(&user->presence);
+}
+
 /* ---- What ProcessData delivers ---- */
 
 static void deliver(Instance *g, Op *op)
@@ -795,5 +878,21 @@ static void deliver(Instance *g, Op *op)
 			pair_set(&g->data, user->data.at[i].key, user->data.at[i].value);
 		g->data_loaded = 1;
 		break;
+	case OP_PERSONA: {
+		Known *had = known(g, op->id, 0);
+		uint32_t flags = PERSONA_CHANGE_NAME | PERSONA_CHANGE_AVATAR;
+		if (!user)
+			break;
+		if (had) {
+			flags = strcmp(had->persona, user->persona) ? PERSONA_CHANGE_NAME : PERSONA_CHANGE_NONE;
+			free(had->persona);
+		} else {
+			had = PUSH(g->known, g->nknown);
+			had->id = op->id;
+		}
+		had->persona = dup(user->persona);
+		notify(PERSONA_DATA_CHANGED, 0, op->id, flags, NULL);
+		break;
+	}
 	}
 }

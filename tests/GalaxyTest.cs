@@ -28,6 +28,29 @@ namespace Galaxy.Tests
 			return File.ReadAllLines(Path.Combine(folder, "server-data.txt"));
 		}
 
+		/// <summary>
+		/// Starts GalaxyAPI on the test's folder and signs the login in.
+		/// </summary>
+		protected IUser SignedIn(string login)
+		{
+			GalaxyAPI.InitLocal("client", "secret", folder);
+			GalaxyAPI.User().SignIn(login, "password");
+			GalaxyAPI.ProcessData();
+			return GalaxyAPI.User();
+		}
+
+		/// <summary>
+		/// Starts a GalaxyFactory instance beside GalaxyAPI and signs the login in there.
+		/// </summary>
+		protected IGalaxy OtherSignedIn(string login)
+		{
+			IGalaxy other = GalaxyFactory.CreateInstance();
+			other.InitLocal("client", "secret", folder);
+			other.GetUser().SignIn(login, "password");
+			other.ProcessData();
+			return other;
+		}
+
 		public void Dispose()
 		{
 			GalaxyFactory.ResetInstance();

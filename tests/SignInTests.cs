@@ -71,10 +71,7 @@ namespace Galaxy.Tests
 
 			user.SignIn("ann", "pw");
 			GalaxyAPI.ProcessData();
-			IGalaxy other = GalaxyFactory.CreateInstance();
-			other.InitLocal("client", "secret", folder);
-			other.GetUser().SignIn("ann", "pw");
-			other.ProcessData();
+			IGalaxy other = OtherSignedIn("ann");
 			Assert.True(user.IsLoggedOn());
 			GalaxyAPI.ProcessData();
 			Assert.Equal(1, lost);
@@ -86,10 +83,7 @@ namespace Galaxy.Tests
 		[Fact]
 		public void UserDataIsReadOnlyOnceDeliveredAndByIndexInRange()
 		{
-			GalaxyAPI.InitLocal("client", "secret", folder);
-			IUser user = GalaxyAPI.User();
-			user.SignIn("ann", "pw");
-			GalaxyAPI.ProcessData();
+			IUser user = SignedIn("ann");
 			user.SetUserData("level", "12345");
 			Assert.Null(user.GetUserData("level"));
 			Assert.Equal(ErrorType.INVALID_STATE, GalaxyAPI.GetError().GetErrorType());
