@@ -14,9 +14,9 @@ namespace Galaxy {
 		private extern static IntPtr _IListener_DeleteStatsAndAchievementsStoreListener(IntPtr ptr);
 
 		[DllImport("GalaxyNative")]
-		private extern static void _IListener_RegisterStatsAndAchievementsRetrieveListenerEvents(IntPtr _iListener,
-			[MarshalAs(UnmanagedType.FunctionPtr)] EventHandler_Success _onUserStatsAndAchievementsRetrieveSuccess,
-			[MarshalAs(UnmanagedType.FunctionPtr)] InternalEventHandler_Failure _onUserStatsAndAchievementsRetrieveFailure);
+		private extern static void _IListener_RegisterStatsAndAchievementsStoreListenerEvents(IntPtr _iListener,
+			[MarshalAs(UnmanagedType.FunctionPtr)] EventHandler_Success _onUserStatsAndAchievementsStoreSuccess,
+			[MarshalAs(UnmanagedType.FunctionPtr)] InternalEventHandler_Failure _onUserStatsAndAchievementsStoreFailure);
 
 		[DllImport("GalaxyNative")]
 		private extern static uint _IListener_StatsAndAchievementsStoreListenerType();
@@ -54,7 +54,7 @@ namespace Galaxy {
 			// Failure arrives as a raw uint and is cast to FailureReason in InternalOnFailure, so
 			// values outside the enum pass through unchanged.
 			onFailureInstance += InternalOnFailure;
-			_IListener_RegisterStatsAndAchievementsRetrieveListenerEvents(instance,
+			_IListener_RegisterStatsAndAchievementsStoreListenerEvents(instance,
 				onSuccessInstance,
 				onFailureInstance);
 		}

@@ -422,9 +422,14 @@ static void *listener_delete(Listener *listener)
 	return NULL;
 }
 
-static void listener_events(Listener *listener, Callback first, Callback second, Callback third)
+/* Sets the callbacks of a listener of the given kind; a listener of another kind is refused. */
+static void listener_events(uint32_t type, Listener *listener, Callback first, Callback second, Callback third)
 {
 	ok();
+	if (listener->type != type) {
+		fail(INVALID_ARGUMENT, "the listener is not of type %u", type);
+		return;
+	}
 	listener->on[0] = first;
 	listener->on[1] = second;
 	listener->on[2] = third;
@@ -442,30 +447,30 @@ LISTENER(AchievementChangedListener, ACHIEVEMENT_CHANGED)
 
 EXPORT void _IListener_RegisterAuthListenerEvents(Listener *l, Callback success, Callback failure, Callback lost)
 {
-	listener_events(l, success, failure, lost);
+	listener_events(AUTH, l, success, failure, lost);
 }
 EXPORT void _IListener_RegisterPersonaDataChangedListenerEvents(Listener *l, Callback changed)
 {
-	listener_events(l, changed, NULL, NULL);
+	listener_events(PERSONA_DATA_CHANGED, l, changed, NULL, NULL);
 }
 EXPORT void _IListener_RegisterStatsAndAchievementsRetrieveListenerEvents(Listener *l, Callback success, Callback failure)
 {
-	listener_events(l, success, failure, NULL);
+	listener_events(STATS_RETRIEVE, l, success, failure, NULL);
 }
 EXPORT void _IListener_RegisterStatsAndAchievementsStoreListenerEvents(Listener *l, Callback success, Callback failure)
 {
-	listener_events(l, success, failure, NULL);
+	listener_events(STATS_STORE, l, success, failure, NULL);
 }
 EXPORT void _IListener_RegisterAchievementChangedListenerEvents(Listener *l, Callback unlocked)
 {
-	listener_events(l, unlocked, NULL, NULL);
+	listener_events(ACHIEVEMENT_CHANGED, l, unlocked, NULL, NULL);
 }
 
 /* ---- Instances: GalaxyAPI's own, and those of GalaxyFactory ---- */
 
 typedef struct Instance Instance;
 typedef struct { Instance *owner; } Face;  /* what the user, friends and stats pointers point at */
-enum { OP_SIGN_IN, OP_LOST, OP_USER_DATA, OP_PERSONA };
+enum { OP_SIGN_IN, OP_LOST, OP_USER_DATA, OP_PERSONA, OP_RETRIEVE, OP_STORE, OP_UNLOCKED };
 typedef struct { int kind; uint64_t id; uint32_t a, b; char *name; uint64_t *ids; } Op;
 typedef struct { uint64_t id; char *persona; } Known;
 typedef struct { uint64_t id; StatValue *stats; AchievementValue *achievements; } Copy;
@@ -846,6 +851,174 @@ EXPORT void _IFriends_ClearRichPresence(Face *f)
 		pairs_clear(&user->presence);
 }
 
+/* ---- Stats and achievements ---- */
+
+/* This instance's copy of the user's stats and achievements; with report, a missing one is an error. */
+static Copy *copy_of(Instance *g, uint64_t id, int report)
+{
+	for (int i = 0; i < g->ncopies; i++)
+		if (g->copies[i].id == id)
+			return &g->copies[i];
+	if (report)
+		fail(INVALID_STATE, "the stats and achievements of user %" PRIu64 " were not retrieved", id);
+	return NULL;
+}
+
+/* The user's stat in this instance's copy when the stat is of a wanted type; *type tells which. */
+static StatValue *stat_value(Instance *g, const char *name, uint64_t id, int wanted, int *type)
+{
+	int i = stat_find(name);
+	if (i < 0 || !(wanted & 1 << server.stats[i].type)) {
+		fail(INVALID_ARGUMENT, "no stat '%s' of this type", text(name));
+		return NULL;
+	}
+	Copy *copy = copy_of(g, id, 1);
+	if (type)
+		*type = server.stats[i].type;
+	return copy ? &copy->stats[i] : NULL;
+}
+
+static AchievementValue *achievement_value(Instance *g, const char *name, uint64_t id, AchievementDef **def)
+{
+	int i = achievement_find(name);
+	if (i < 0) {
+		fail(INVALID_ARGUMENT, "unknown achievement '%s'", text(name));
+		return NULL;
+	}
+	Copy *copy = copy_of(g, id, 1);
+	if (def)
+		*def = &server.achievements[i];
+	return copy ? &copy->achievements[i] : NULL;
+}
+
+EXPORT void _IStats_RequestUserStatsAndAchievments(Face *f, uint64_t id)
+{
+	ok();
+	Op *op = queue(f->owner, OP_RETRIEVE);
+	op->id = id;
+	op->a = logged_on(f->owner) && known_user(id);
+}
+
+EXPORT int _IStats_GetStatInt(Face *f, const char *name, uint64_t id)
+{
+	ok();
+	StatValue *value = stat_value(f->owner, name, id, 1 << STAT_INT, NULL);
+	return value ? (int)value->a : 0;
+}
+
+EXPORT float _IStats_GetStatFloat(Face *f, const char *name, uint64_t id)
+{
+	ok();
+	int type;
+	StatValue *value = stat_value(f->owner, name, id, 1 << STAT_FLOAT | 1 << STAT_AVGRATE, &type);
+	if (!value)
+		return 0;
+	if (type == STAT_FLOAT)
+		return value->a;
+	return value->b ? value->a / value->b : 0;
+}
+
+EXPORT void _IStats_SetStatInt(Face *f, const char *name, int set)
+{
+	ok();
+	StatValue *value = logged_on(f->owner) ? stat_value(f->owner, name, f->owner->me, 1 << STAT_INT, NULL) : NULL;
+	if (value)
+		value->a = set;
+}
+
+EXPORT void _IStats_UpdateAvgRateStat(Face *f, const char *name, float count, double length)
+{
+	ok();
+	StatValue *value = logged_on(f->owner) ? stat_value(f->owner, name, f->owner->me, 1 << STAT_AVGRATE, NULL) : NULL;
+	if (value) {
+		value->a += count;
+		value->b += length;
+	}
+}
+
+EXPORT void _IStats_GetAchievement(Face *f, const char *name, int *unlocked, uint32_t *time, uint64_t id)
+{
+	ok();
+	AchievementValue *value = achievement_value(f->owner, name, id, NULL);
+	*unlocked = value && value->unlocked;
+	*time = value ? value->time : 0;
+}
+
+EXPORT void _IStats_SetAchievement(Face *f, const char *name)
+{
+	ok();
+	AchievementValue *value = logged_on(f->owner) ? achievement_value(f->owner, name, f->owner->me, NULL) : NULL;
+	if (value && !value->unlocked)
+		*value = (AchievementValue){ 1, (uint32_t)time(NULL) };
+}
+
+EXPORT void _IStats_ClearAchievement(Face *f, const char *name)
+{
+	ok();
+	AchievementValue *value = logged_on(f->owner) ? achievement_value(f->owner, name, f->owner->me, NULL) : NULL;
+	if (value)
+		*value = (AchievementValue){ 0, 0 };
+}
+
+/* The achievement's definition, read once the signed-in user's stats were retrieved. */
+static AchievementDef *described(Face *f, const char *name)
+{
+	AchievementDef *def = NULL;
+	return achievement_value(f->owner, name, f->owner->me, &def) ? def : NULL;
+}
+
+EXPORT const char *_IStats_GetAchievementDisplayName(Face *f, const char *name)
+{
+	ok();
+	AchievementDef *def = described(f, name);
+	return def ? def->display : NULL;
+}
+
+EXPORT const char *_IStats_GetAchievementDescription(Face *f, const char *name)
+{
+	ok();
+	AchievementDef *def = described(f, name);
+	return def ? def->description : NULL;
+}
+
+EXPORT int _IStats_IsAchievementVisible(Face *f, const char *name)
+{
+	ok();
+	AchievementDef *def = described(f, name);
+	return def && def->visible;
+}
+
+EXPORT void _IStats_StoreStatsAndAchievements(Face *f)
+{
+	ok();
+	Instance *g = f->owner;
+	User *user = me(g);
+	Copy *copy = user ? copy_of(g, g->me, 1) : NULL;
+	queue(g, OP_STORE)->a = copy != NULL;
+	if (!copy)
+		return;
+	for (int i = 0; i < server.nachievements; i++)
+		if (copy->achievements[i].unlocked && !user->achievements[i].unlocked)
+			queue(g, OP_UNLOCKED)->name = dup(server.achievements[i].name);
+	memcpy(user->stats, copy->stats, server.nstats * sizeof *copy->stats);
+	memcpy(user->achievements, copy->achievements, server.nachievements * sizeof *copy->achievements);
+}
+
+EXPORT void _IStats_ResetStatsAndAchievements(Face *f)
+{
+	ok();
+	User *user = me(f->owner);
+	Copy *copy = user ? copy_of(f->owner, user->id, 0) : NULL;
+	if (user) {
+		memset(user->stats, 0, server.nstats * sizeof *user->stats);
+		memset(user->achievements, 0, server.nachievements * sizeof *user->achievements);
+	}
+	if (copy) {
+		memset(copy->stats, 0, server.nstats * sizeof *copy->stats);
+		memset(copy->achievements, 0, server.nachievements * sizeof *copy->achievements);
+	}
+}
+
 /* ---- What ProcessData delivers ---- */
 
 static void deliver(Instance *g, Op *op)
@@ -894,5 +1067,28 @@ static void deliver(Instance *g, Op *op)
 		notify(PERSONA_DATA_CHANGED, 0, op->id, flags, NULL);
 		break;
 	}
+	case OP_RETRIEVE: {
+		Copy *copy = op->a && user ? copy_of(g, op->id, 0) : NULL;
+		if (!op->a || !user) {
+			notify(STATS_RETRIEVE, 1, op->id, FAILURE_REASON_UNDEFINED, NULL);
+			break;
+		}
+		if (!copy) {
+			copy = PUSH(g->copies, g->ncopies);
+			copy->id = op->id;
+			copy->stats = calloc(server.nstats + 1, sizeof *copy->stats);
+			copy->achievements = calloc(server.nachievements + 1, sizeof *copy->achievements);
+		}
+		memcpy(copy->stats, user->stats, server.nstats * sizeof *copy->stats);
+		memcpy(copy->achievements, user->achievements, server.nachievements * sizeof *copy->achievements);
+		notify(STATS_RETRIEVE, 0, op->id, 0, NULL);
+		break;
+	}
+	case OP_STORE:
+		notify(STATS_STORE, op->a ? 0 : 1, 0, FAILURE_REASON_UNDEFINED, NULL);
+		break;
+	case OP_UNLOCKED:
+		notify(ACHIEVEMENT_CHANGED, 0, 0, 0, op->name);
+		break;
 	}
 }
