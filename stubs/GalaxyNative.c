@@ -470,7 +470,7 @@ EXPORT void _IListener_RegisterAchievementChangedListenerEvents(Listener *l, Cal
 
 typedef struct Instance Instance;
 typedef struct { Instance *owner; } Face;  /* what the user, friends and stats pointers point at */
-enum { OP_SIGN_IN, OP_LOST, OP_USER_DATA, OP_PERSONA, OP_RETRIEVE, OP_STORE, OP_UNLOCKED };
+enum { OP_SIGN_IN, OP_LOST, OP_USER_DATA, OP_PERSONA, OP_RETRIEVE, OP_STORE, OP_UNLOCKED, OP_BOARDS, OP_GLOBAL, OP_AROUND, OP_FOR_USERS };
 typedef struct { int kind; uint64_t id; uint32_t a, b; char *name; uint64_t *ids; } Op;
 typedef struct { uint64_t id; char *persona; } Known;
 typedef struct { uint64_t id; StatValue *stats; AchievementValue *achievements; } Copy;
@@ -1019,6 +1019,156 @@ EXPORT void _IStats_ResetStatsAndAchievements(Face *f)
 	}
 }
 
+/* ---- Leaderboards ---- */
+
+enum { SORT_NONE, SORT_ASCENDING, SORT_DESCENDING };
+static int ranking;  /* the sort method of the board that qsort ranks */
+
+static Board *board(const char *name)
+{
+	Board *board = board_find(name);
+	if (!board)
+		fail(INVALID_ARGUMENT, "unknown leaderboard '%s'", text(name));
+	return board;
+}
+
+/* The board's definition, once the leaderboards were requested and delivered. */
+static Board *defined(Instance *g, const char *name)
+{
+	if (!g->boards_loaded) {
+		fail(INVALID_STATE, "the leaderboards were not requested");
+		return NULL;
+	}
+	return board(name);
+}
+
+static int better(int sort, int score, int than)
+{
+	return sort == SORT_ASCENDING ? score < than : sort == SORT_DESCENDING && score > than;
+}
+
+static int rank_order(const void *first, const void *second)
+{
+	const Score *a = first, *b = second;
+	if (better(ranking, a->score, b->score) || better(ranking, b->score, a->score))
+		return better(ranking, a->score, b->score) ? -1 : 1;
+	return a->order < b->order ? -1 : a->order > b->order;
+}
+
+EXPORT void _IStats_RequestLeaderboards(Face *f)
+{
+	ok();
+	if (logged_on(f->owner))
+		queue(f->owner, OP_BOARDS);
+}
+
+EXPORT const char *_IStats_GetLeaderboardDisplayName(Face *f, const char *name)
+{
+	ok();
+	Board *b = defined(f->owner, name);
+	return b ? b->display : NULL;
+}
+
+EXPORT int _IStats_GetLeaderboardSortMethod(Face *f, const char *name)
+{
+	ok();
+	Board *b = defined(f->owner, name);
+	return b ? b->sort : SORT_NONE;
+}
+
+EXPORT int _IStats_GetLeaderboardDisplayType(Face *f, const char *name)
+{
+	ok();
+	Board *b = defined(f->owner, name);
+	return b ? b->display_type : 0;
+}
+
+EXPORT void _IStats_SetLeaderboardScore(Face *f, const char *name, int score, int force)
+{
+	ok();
+	User *user = me(f->owner);
+	Board *b = user ? board(name) : NULL;
+	Score *kept = NULL;
+	for (int i = 0; b && i < b->nscores; i++)
+		if (b->scores[i].user == user->id)
+			kept = &b->scores[i];
+	if (!b || (kept && !force && !better(b->sort, score, kept->score)))
+		return;
+	if (!kept) {
+		kept = PUSH(b->scores, b->nscores);
+		kept->user = user->id;
+	}
+	kept->score = score;
+	kept->order = ++server.last_order;
+}
+
+static Op *entries(Instance *g, int kind, const char *name, uint32_t a, uint32_t b)
+{
+	if (!logged_on(g) || !board(name))
+		return NULL;
+	Op *op = queue(g, kind);
+	op->name = dup(name);
+	op->a = a;
+	op->b = b;
+	return op;
+}
+
+EXPORT void _IStats_RequestLeaderboardEntriesGlobal(Face *f, const char *name, uint32_t start, uint32_t end)
+{
+	ok();
+	entries(f->owner, OP_GLOBAL, name, start, end);
+}
+
+EXPORT void _IStats_RequestLeaderboardEntriesAroundUser(Face *f, const char *name, uint32_t before, uint32_t after, uint64_t id)
+{
+	ok();
+	Op *op = known_user(id) ? entries(f->owner, OP_AROUND, name, before, after) : NULL;
+	if (op)
+		op->id = id;
+}
+
+EXPORT void _IStats_RequestLeaderboardEntriesForUsers(Face *f, const char *name, const uint64_t *ids, uint32_t count)
+{
+	ok();
+	for (uint32_t i = 0; i < count; i++)
+		if (!known_user(ids[i]))
+			return;
+	Op *op = entries(f->owner, OP_FOR_USERS, name, count, 0);
+	if (op)
+		op->ids = memcpy(malloc(count * sizeof *ids + 1), ids, count * sizeof *ids);
+}
+
+EXPORT void _IStats_GetRequestedLeaderboardEntry(Face *f, uint32_t index, uint32_t *rank, int *score, uint64_t *id)
+{
+	ok();
+	Instance *g = f->owner;
+	Entry entry = { 0, 0, 0 };
+	if (!g->entries_loaded)
+		fail(INVALID_STATE, "no leaderboard entries were requested");
+	else if (index >= (uint32_t)g->nentries)
+		fail(INVALID_ARGUMENT, "no leaderboard entry at index %u", index);
+	else
+		entry = g->entries[index];
+	*rank = entry.rank;
+	*score = entry.score;
+	*id = entry.user;
+}
+
+/* Whether the entry at this position, counted from 0 in rank order, answers the request. */
+static int requested(Op *op, Board *b, long long at)
+{
+	long long user = -1;
+	for (int i = 0; i < b->nscores && op->kind == OP_AROUND; i++)
+		if (b->scores[i].user == op->id)
+			user = i;
+	for (uint32_t i = 0; i < op->a && op->kind == OP_FOR_USERS; i++)
+		if (op->ids[i] == b->scores[at].user)
+			return 1;
+	if (op->kind == OP_GLOBAL)
+		return at >= op->a && at <= op->b;
+	return user >= 0 && at >= user - op->a && at <= user + op->b;
+}
+
 /* ---- What ProcessData delivers ---- */
 
 static void deliver(Instance *g, Op *op)
@@ -1090,5 +1240,19 @@ static void deliver(Instance *g, Op *op)
 	case OP_UNLOCKED:
 		notify(ACHIEVEMENT_CHANGED, 0, 0, 0, op->name);
 		break;
+	case OP_BOARDS:
+		g->boards_loaded = 1;
+		break;
+	default: {
+		Board *b = board_find(op->name);
+		ranking = b->sort;
+		qsort(b->scores, b->nscores, sizeof *b->scores, rank_order);
+		g->nentries = 0;
+		g->entries_loaded = 1;
+		for (int i = 0; i < b->nscores; i++)
+			if (requested(op, b, i))
+				*PUSH(g->entries, g->nentries) = (Entry){ i + 1, b->scores[i].score, b->scores[i].user };
+		break;
+	}
 	}
 }
