@@ -239,12 +239,13 @@ static void server_record(char **field, int count, int pass)
 		}
 	} else {
 		User *user = count > 3 ? user_by_id(strtoull(field[1], NULL, 10)) : NULL;
+		int stat = user ? stat_find(field[2]) : -1, achievement = user ? achievement_find(field[2]) : -1;
 		if (!user)
 			return;
-		if (!strcmp(kind, "statvalue") && count > 4 && stat_find(field[2]) >= 0)
-			user->stats[stat_find(field[2])] = (StatValue){ atof(field[3]), atof(field[4]) };
-		else if (!strcmp(kind, "unlocked") && achievement_find(field[2]) >= 0)
-			user->achievements[achievement_find(field[2])] = (AchievementValue){ 1, (uint32_t)strtoul(field[3], NULL, 10) };
+		if (!strcmp(kind, "statvalue") && count > 4 && stat >= 0)
+			user->stats[stat] = (StatValue){ atof(field[3]), atof(field[4]) };
+		else if (!strcmp(kind, "unlocked") && achievement >= 0)
+			user->achievements[achievement] = (AchievementValue){ 1, (uint32_t)strtoul(field[3], NULL, 10) };
 		else if (!strcmp(kind, "userdata"))
 			pair_set(&user->data, field[2], field[3]);
 		else if (!strcmp(kind, "presence"))
@@ -1050,8 +1051,10 @@ static int better(int sort, int score, int than)
 static int rank_order(const void *first, const void *second)
 {
 	const Score *a = first, *b = second;
-	if (better(ranking, a->score, b->score) || better(ranking, b->score, a->score))
-		return better(ranking, a->score, b->score) ? -1 : 1;
+	if (better(ranking, a->score, b->score))
+		return -1;
+	if (better(ranking, b->score, a->score))
+		return 1;
 	return a->order < b->order ? -1 : a->order > b->order;
 }
 
@@ -1154,13 +1157,10 @@ EXPORT void _IStats_GetRequestedLeaderboardEntry(Face *f, uint32_t index, uint32
 	*id = entry.user;
 }
 
-/* Whether the entry at this position, counted from 0 in rank order, answers the request. */
-static int requested(Op *op, Board *b, long long at)
+/* Whether the entry at this position, counted from 0 in rank order, answers the request; user is
+   the position of the around-user request's user, -1 without an entry. */
+static int requested(Op *op, Board *b, long long at, long long user)
 {
-	long long user = -1;
-	for (int i = 0; i < b->nscores && op->kind == OP_AROUND; i++)
-		if (b->scores[i].user == op->id)
-			user = i;
 	for (uint32_t i = 0; i < op->a && op->kind == OP_FOR_USERS; i++)
 		if (op->ids[i] == b->scores[at].user)
 			return 1;
@@ -1245,12 +1245,16 @@ static void deliver(Instance *g, Op *op)
 		break;
 	default: {
 		Board *b = board_find(op->name);
+		long long at = -1;
 		ranking = b->sort;
 		qsort(b->scores, b->nscores, sizeof *b->scores, rank_order);
+		for (int i = 0; i < b->nscores && op->kind == OP_AROUND; i++)
+			if (b->scores[i].user == op->id)
+				at = i;
 		g->nentries = 0;
 		g->entries_loaded = 1;
 		for (int i = 0; i < b->nscores; i++)
-			if (requested(op, b, i))
+			if (requested(op, b, i, at))
 				*PUSH(g->entries, g->nentries) = (Entry){ i + 1, b->scores[i].score, b->scores[i].user };
 		break;
 	}
