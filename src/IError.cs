@@ -10,11 +10,11 @@ namespace Galaxy
 	{
 		#region API methods (imports)
 		[DllImport(GalaxyAPI.DLLPath)]
-		private static extern IntPtr _IError_GetName(IntPtr _pIGalaxy);
+		private static extern IntPtr _IError_GetName(IntPtr _pIError);
 		[DllImport(GalaxyAPI.DLLPath)]
-		private static extern IntPtr _IError_GetMsg(IntPtr _pIGalaxy);
+		private static extern IntPtr _IError_GetMsg(IntPtr _pIError);
 		[DllImport(GalaxyAPI.DLLPath)]
-		private static extern int _IError_GetType(IntPtr _pIGalaxy);
+		private static extern int _IError_GetType(IntPtr _pIError);
 		#endregion API methods (imports)
 
 		internal IntPtr instance;

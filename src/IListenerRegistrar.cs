@@ -11,9 +11,9 @@ namespace Galaxy
 	{
 		#region API methods (imports)
 		[DllImport(GalaxyAPI.DLLPath)]
-		private static extern IntPtr _IListenerRegistrar_Register(IntPtr _iListenerResgistrar, uint _listenerType, IntPtr _iGalaxyListener);
+		private static extern IntPtr _IListenerRegistrar_Register(IntPtr _iListenerRegistrar, uint _listenerType, IntPtr _iGalaxyListener);
 		[DllImport(GalaxyAPI.DLLPath)]
-		private static extern IntPtr _IListenerRegistrar_Unregister(IntPtr _iListenerResgistrar, uint _listenerType, IntPtr _iGalaxyListener);
+		private static extern IntPtr _IListenerRegistrar_Unregister(IntPtr _iListenerRegistrar, uint _listenerType, IntPtr _iGalaxyListener);
 		#endregion API methods (imports)
 
 		internal IntPtr instance;

@@ -24,7 +24,7 @@ namespace Galaxy {
 
         [DllImport("GalaxyNative")]
         private extern static void _IUser_SignIn_SteamApp(IntPtr _iUser,
-            string _streamAppTicket,
+            string _steamAppTicket,
             uint _steamAppTicketLength,
             string _personaName);
 
