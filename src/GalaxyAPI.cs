@@ -103,8 +103,7 @@ namespace Galaxy
 		/// </summary>
 		public static IUser User()
 		{
-			IntPtr ptr = _GalaxyAPI_User();
-			iUser.instance = ptr;
+			iUser.instance = _GalaxyAPI_User();
 			if (iUser.instance != IntPtr.Zero)
 				return iUser;
 			else
@@ -117,8 +116,7 @@ namespace Galaxy
 		/// </summary>
 		public static IFriends Friends()
 		{
-			IntPtr ptr = _GalaxyAPI_Friends();
-			iFriends.instance = ptr;
+			iFriends.instance = _GalaxyAPI_Friends();
 			if (iFriends.instance != IntPtr.Zero)
 				return iFriends;
 			else
@@ -130,8 +128,7 @@ namespace Galaxy
 		/// </summary>
 		public static IStats Stats()
 		{
-			IntPtr ptr = _GalaxyAPI_Stats();
-			iStats.instance = ptr;
+			iStats.instance = _GalaxyAPI_Stats();
 			if (iStats.instance != IntPtr.Zero)
 				return iStats;
 			else
@@ -144,8 +141,7 @@ namespace Galaxy
 		/// </summary>
 		public static IError GetError()
 		{
-			IntPtr ptr = _GalaxyAPI_GetError();
-			iError.instance = ptr;
+			iError.instance = _GalaxyAPI_GetError();
 			if (iError.instance != IntPtr.Zero)
 				return iError;
 			else
@@ -157,8 +153,7 @@ namespace Galaxy
 		/// </summary>
 		public static IListenerRegistrar ListenerRegistrar()
 		{
-			IntPtr ptr = _GalaxyAPI_ListenerRegistrar();
-			iListenerRegistrar.instance = ptr;
+			iListenerRegistrar.instance = _GalaxyAPI_ListenerRegistrar();
 			if (iListenerRegistrar.instance != IntPtr.Zero)
 				return iListenerRegistrar;
 			else

@@ -33,9 +33,8 @@ namespace Galaxy
 		{
 			if (instance != IntPtr.Zero)
 			{
-				IntPtr ptr = _IError_GetName(instance);
 				// The string is copied as ANSI; the native buffer stays owned by the library.
-				return Marshal.PtrToStringAnsi(ptr);
+				return Marshal.PtrToStringAnsi(_IError_GetName(instance));
 			}
 			else
 				return null;
@@ -45,8 +44,7 @@ namespace Galaxy
 		{
 			if (instance != IntPtr.Zero)
 			{
-				IntPtr ptr = _IError_GetMsg(instance);
-				return Marshal.PtrToStringAnsi(ptr);
+				return Marshal.PtrToStringAnsi(_IError_GetMsg(instance));
 			}
 			else
 				return null;

@@ -30,8 +30,7 @@ namespace Galaxy
 				IntPtr ptr = _IErrorManager_GetLastError(instance);
 				if (ptr == IntPtr.Zero)
 					return null;
-				IError ret = new IError(ptr);
-				return ret;
+				return new IError(ptr);
 			}
 			else
 				return null;

@@ -41,9 +41,7 @@ namespace Galaxy
 		{
 			if (instance != IntPtr.Zero)
 			{
-				IntPtr ptr = _IFriends_GetPersonaName(instance);
-
-				return Marshal.PtrToStringAnsi(ptr);
+				return Marshal.PtrToStringAnsi(_IFriends_GetPersonaName(instance));
 			}
 			else
 				return null;
@@ -56,9 +54,7 @@ namespace Galaxy
 		{
 			if (instance != IntPtr.Zero)
 			{
-				IntPtr ptr = _IFriends__GetFriendPersonaName(instance, userID.ToUint64());
-
-				return Marshal.PtrToStringAnsi(ptr);
+				return Marshal.PtrToStringAnsi(_IFriends__GetFriendPersonaName(instance, userID.ToUint64()));
 			}
 			else
 				return null;
@@ -71,9 +67,7 @@ namespace Galaxy
 		{
 			if (instance != IntPtr.Zero)
 			{
-				IntPtr ptr = _IFriends_GetFriendAvatarUrl(instance, userID.ToUint64(), (int)avatarType);
-
-				return Marshal.PtrToStringAnsi(ptr);
+				return Marshal.PtrToStringAnsi(_IFriends_GetFriendAvatarUrl(instance, userID.ToUint64(), (int)avatarType));
 			}
 			else
 				return null;

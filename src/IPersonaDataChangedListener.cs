@@ -90,8 +90,7 @@ namespace Galaxy
 		/// </summary>
 		private void InternalOnPersonaDataChanged(ulong galaxyID, uint personaStateChange)
 		{
-			GalaxyID tmpGalaxyID = new GalaxyID (galaxyID);
-			Event_OnPersonaDataChanged (tmpGalaxyID, (PersonaStateChange)personaStateChange);
+			Event_OnPersonaDataChanged (new GalaxyID (galaxyID), (PersonaStateChange)personaStateChange);
 		}
 	}
 }

@@ -88,8 +88,7 @@ namespace Galaxy
 
 		private void InternalOnSuccess(ulong galaxyID)
 		{
-			GalaxyID tmpGalaxyID = new GalaxyID (galaxyID);
-			Event_OnSuccess (tmpGalaxyID);
+			Event_OnSuccess (new GalaxyID (galaxyID));
 		}
 
 		/// <summary>
@@ -97,8 +96,7 @@ namespace Galaxy
 		/// </summary>
 		private void InternalOnFailure(ulong galaxyID, uint failureReason)
 		{
-			GalaxyID tmpGalaxyID = new GalaxyID (galaxyID);
-			Event_OnFailure (tmpGalaxyID, (FailureReason)failureReason);
+			Event_OnFailure (new GalaxyID (galaxyID), (FailureReason)failureReason);
 		}
 	}
 }

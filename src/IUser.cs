@@ -79,9 +79,7 @@ namespace Galaxy {
         /// </summary>
         public virtual GalaxyID GetGalaxyID() {
             if(instance != IntPtr.Zero) {
-                ulong galaxyID = _IUser_GetGalaxyID(instance);
-                GalaxyID ReturnGalaxyID = new GalaxyID(galaxyID);
-                return ReturnGalaxyID;
+                return new GalaxyID(_IUser_GetGalaxyID(instance));
             }
             return new GalaxyID();
         }
